@@ -213,12 +213,10 @@ public class JWaveform
             int halfMagnitude = (int) (magnitude / 2f);
 
             int boxSectionYCenter = 0;
-            // boxCursor is not reset per channel, so after the first channel count stays at or
-            // below zero and later bands draw flat.
-            int boxCursor = 0;
             for (int c = 0; c < Waveforms.Count; c++)
             {
                 boxSectionYCenter = c * boxSectionHeight;
+                int boxCursor = 0;
                 int boxSectionCursor = 0; //each box section (channel) should start at 0.
 
                 for (int i = 0; i < width; i++)

@@ -104,7 +104,7 @@ namespace JungleTools.Audio
 							case "SLCE":
 								{
 									chunkSize = Utility.ReadInt32BigEndian(binaryReader);
-									
+									Utility.ReadBytesToEven(binaryReader, chunkSize);
 								}
 								break;
 							case "SINF":
@@ -215,9 +215,12 @@ namespace JungleTools.Audio
 			pdwvw = new DWVW_PRIVATE(16); //16bit
 			encodedData = rawSoundData;
 			readIndex = 0;
-			int totalSamples = sample.Format.SampleCountPerChannel;
+			int[] decoded = new int[sample.Format.SampleCount];
+			int totalSamples = DecodeData(decoded, decoded.Length);
 
-			return 0;
+			// DecodeData leaves each 16-bit value in the top bits of an int.
+			sample.Samples = decoded.Select(value => value / 2147483648f).ToArray();
+			return totalSamples;
 		}
 		
 		private static int DecodeData(int[] outputSamples, int len) 

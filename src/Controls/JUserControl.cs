@@ -61,6 +61,22 @@ public class JUserControl : UserControl
     }
 
     /// <summary>
+    /// Each frame: Update with the seconds since the last frame, then Draw, then ask for the next
+    /// frame.
+    /// </summary>
+    public override void Render(DrawingContext context)
+    {
+        DateTime now = DateTime.Now;
+        ElapsedTime = prevTime == default ? TimeSpan.Zero : now - prevTime;
+        prevTime = now;
+
+        Update((float)ElapsedTime.TotalSeconds);
+        Draw(context);
+
+        TopLevel.GetTopLevel(this)?.RequestAnimationFrame(_ => InvalidateVisual());
+    }
+
+    /// <summary>
     /// This function will be called when its time to initialize and load anything that we need
     /// before we try to load and display anything in this control.
     /// </summary>

@@ -10,7 +10,7 @@ namespace JungleTools.Controls;
 /// <summary>
 /// Scale is 30 increments of 3 dB, so the meter spans 0 dB at the top down to -90 dB at the bottom.
 /// </summary>
-public class VUMeter : JUserControl
+public partial class VUMeter : JUserControl
 {
 	readonly int Increments = 30;
 	const int Range = 90;
@@ -167,11 +167,5 @@ public class VUMeter : JUserControl
 			// Right Max
 			context.DrawRectangle(dBRightMax >= PeakWarning ? BrushPeaked : BrushNormal, null, new Rect(width - margin, height - dBRightMaxBarHeight, margin, 1));
 		}
-	}
-	
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-			AvaloniaXamlLoader.Load(this);
 	}
 }

@@ -135,10 +135,10 @@ public partial class ChopperPage : UserControl
             JWaveform waveform = null;
 
             // initialize waveform...
-            if (useScrubberCopy)
+            if (useScrubberCopy || !Utility.BassFileTypes.Contains(sample.FileExt))
             {
-                // A scrubber chop has no file path, so the waveform is built from the sample
-                // itself.
+                // A scrubber chop has no file path, and BASS can't read a custom type, so the
+                // waveform is built from the sample itself.
                 waveform = new(sample, looperDisplay.width);
             }
             else

@@ -90,6 +90,7 @@ public partial class MainWindow : Window
     {
         List<string> extList = new List<string>();
         extList.AddRange(Utility.BassFileTypes);
+        extList.Add("RX2");
 
         Utility.AllSupportedFileTypes = extList.ToArray();
 

@@ -1,0 +1,8 @@
+namespace JungleTools.ViewModels;
+
+/// <summary>
+/// The main window's DataContext; nothing binds to it yet.
+/// </summary>
+public class MainViewModel
+{
+}
