@@ -202,7 +202,7 @@ public partial class ChopperPage : UserControl
         lblPlaybackSamples.Content = (SamplesPerMeasure * measuresToPlayback).ToString("N0");
         
         // For example, 2 bars of 44,100 samples at 44,100 Hz gives 2.00 seconds.
-        var lengthInSeconds = Math.Round((double)(measuresToPlayback * SamplesPerMeasure) / pitchedSampleRate, 2);
+        var lengthInSeconds = Math.Round((double)(measuresToPlayback * SamplesPerMeasure) / sample.Format.SampleRate, 2);
         lblLengthSelectedSeconds.Content = lengthInSeconds.ToString("N2") + " seconds";
 
         // beat selection & number of measures

@@ -44,17 +44,20 @@ public static class BassFx
             return input;
 
         int inFrames = input.Length / source.Channels;
-        int outFrames = (int)(inFrames * source.Frequency / readRate);
+        int outFrames = (int)(inFrames * (double)source.Frequency / readRate);
 
         var resampler = new WdlResampler();
         resampler.SetMode(true, 0, sinc);
         resampler.SetFeedMode(true);
         resampler.SetRates(readRate, source.Frequency);
 
-        resampler.ResamplePrepare(inFrames, source.Channels, out Span<float> inBuffer);
+        // Silence after the input lets the sinc filter give out its last frames.
+        int fedFrames = inFrames + 64;
+        resampler.ResamplePrepare(fedFrames, source.Channels, out Span<float> inBuffer);
+        inBuffer.Clear();
         input.CopyTo(inBuffer);
         var output = new float[outFrames * source.Channels];
-        resampler.ResampleOut(output, inFrames, outFrames, source.Channels);
+        resampler.ResampleOut(output, fedFrames, outFrames, source.Channels);
         return output;
     }
 }

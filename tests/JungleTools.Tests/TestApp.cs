@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Platform;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Headless;
 using Avalonia.Platform.Storage;
 using Avalonia.ReactiveUI;
@@ -67,6 +69,36 @@ public static class TestApp
             Frame(window);
         }
         return true;
+    }
+
+    /// <summary>Clicks an item of the page's ☰ menu, following the headers down its submenus.</summary>
+    public static void Menu(UserControl page, params string[] headers)
+    {
+        IEnumerable<object?> items = ((MenuFlyout)page.Resources["MenuFlyout"]!).Items;
+        MenuItem item = null!;
+        foreach (var header in headers)
+        {
+            item = items.OfType<MenuItem>().First(menuItem => (string?)menuItem.Header == header);
+            items = item.Items;
+        }
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Opens a file through the page's ☰ menu, the picker answering with it.</summary>
+    public static void Open(UserControl page, string header, string file)
+    {
+        Picker.Next = file;
+        Menu(page, header);
+    }
+
+    /// <summary>Clicks with the mouse at a point of a control, as a user does.</summary>
+    public static void Click(Window window, Control control, Point? at = null, MouseButton button = MouseButton.Left)
+    {
+        var point = control.TranslatePoint(at ?? new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(point, button);
+        window.MouseUp(point, button);
+        Frame(window);
     }
 
     /// <summary>Writes a 16-bit WAV of a tone whose channel c has amplitude (c + 1) / 4.</summary>
