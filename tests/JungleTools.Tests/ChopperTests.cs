@@ -13,7 +13,7 @@ using Xunit;
 
 namespace JungleTools.Tests;
 
-public class ChopperTests
+public class ChopperTests : IDisposable
 {
     private readonly MainWindow window = TestApp.ShowMainWindow();
     private readonly ChopperPage page;
@@ -23,12 +23,14 @@ public class ChopperTests
         page = TestApp.Tab<ChopperPage>(window, 0);
     }
 
+    public void Dispose() => window.Close();
+
     private string Text(string name) => page.FindControl<Label>(name)!.Content!.ToString()!;
     private T Find<T>(string name) where T : Control => page.FindControl<T>(name)!;
 
     private void Open(string file)
     {
-        TestApp.Open(page, "Open Sample", file);
+        TestApp.Open(page, file, "Open Sample");
         TestApp.Frame(window);
     }
 
@@ -228,7 +230,7 @@ public class ChopperTests
         TestApp.Click(window, Find<ChopperDisplay>("looperDisplay"), new Point(500, 100));
         var exported = Path.Combine(folder, "chop.wav");
 
-        TestApp.Open(page, "Export WAV", exported);
+        TestApp.Open(page, exported, "Export WAV");
 
         using var reader = new WaveFileReader(exported);
         Assert.Equal(2, reader.WaveFormat.Channels);

@@ -24,7 +24,7 @@ public class Rex2Tests
         var window = TestApp.ShowMainWindow();
         var page = TestApp.Tab<ChopperPage>(window, 0);
 
-        TestApp.Open(page, "Open Sample", file);
+        TestApp.Open(page, file, "Open Sample");
 
         Assert.True(page.IsSampleLoaded);
         Assert.Equal("2", page.FindControl<Label>("lblChannels")!.Content!.ToString());

@@ -15,6 +15,8 @@ using NAudio.Wave;
 using System.Reflection;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+// One app for all tests, as the program has one: a shared font cache outlives a session.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace JungleTools.Tests;
 
@@ -39,6 +41,8 @@ public static class TestApp
         Frame(window);
         return window;
     }
+
+    public static T Find<T>(Control root) where T : Control => root.GetVisualDescendants().OfType<T>().First();
 
     /// <summary>Selects a tab of the main window and lays it out.</summary>
     public static T Tab<T>(MainWindow window, int index) where T : Control
@@ -85,11 +89,11 @@ public static class TestApp
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>Opens a file through the page's ☰ menu, the picker answering with it.</summary>
-    public static void Open(UserControl page, string header, string file)
+    /// <summary>Clicks an item of the page's ☰ menu, the picker answering with the file.</summary>
+    public static void Open(UserControl page, string file, params string[] headers)
     {
         Picker.Next = file;
-        Menu(page, header);
+        Menu(page, headers);
     }
 
     /// <summary>Clicks with the mouse at a point of a control, as a user does.</summary>
