@@ -43,14 +43,14 @@ public static class Utility
     }
 
     /// <summary>
-    /// Minutes and seconds, e.g. "04:00"; "01:04:00" with addHour, "04:00.25" with addHundredths.
+    /// Minutes and seconds, e.g. "04:00"; "1:04:00" with addHour, "04:00.25" with addHundredths.
     /// </summary>
     public static string SecondsToTimeFormat(this double seconds, bool addHour = false, bool addHundredths = false)
     {
         long hundredths = (long)Math.Round(Math.Abs(seconds) * 100);
         long minutes = hundredths / 6000;
 
-        string time = addHour ? $"{minutes / 60:00}:{minutes % 60:00}" : $"{minutes:00}";
+        string time = addHour ? $"{minutes / 60}:{minutes % 60:00}" : $"{minutes:00}";
         time += $":{hundredths / 100 % 60:00}";
         if (addHundredths)
         {
