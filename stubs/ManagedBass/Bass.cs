@@ -39,7 +39,7 @@ internal class Channel
 
         if (to < 0 || to > Frames)
         {
-            if (Flags.HasFlag(BassFlags.Loop))
+            if (Flags.HasFlag(BassFlags.Loop) && Frames > 0)
             {
                 to -= Math.Floor(to / Frames) * Frames;
             }

@@ -39,7 +39,7 @@ internal static class Decoder
             }
             if (tag.StartsWith("ID3") || (head[0] == 0xFF && (head[1] & 0xE0) == 0xE0))
             {
-                var mpeg = new MpegFile(stream);
+                using var mpeg = new MpegFile(stream);
                 return Read(buffer => mpeg.ReadSamples(buffer, 0, buffer.Length), mpeg.Channels, mpeg.SampleRate, 0);
             }
         }

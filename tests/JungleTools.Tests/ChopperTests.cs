@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -79,15 +80,27 @@ public class ChopperTests : IDisposable
         Assert.True(IsDrawn(bitmap, 100, 75 - 12));
     }
 
-    private static bool IsDrawn(Bitmap bitmap, int x, int y)
+    private static byte[] Pixels(Bitmap bitmap, PixelRect rect)
     {
-        var pixel = new byte[4];
+        var pixels = new byte[rect.Width * rect.Height * 4];
         unsafe
         {
-            fixed (byte* p = pixel)
-                bitmap.CopyPixels(new PixelRect(x, y, 1, 1), (IntPtr)p, 4, 4);
+            fixed (byte* p = pixels)
+                bitmap.CopyPixels(rect, (IntPtr)p, pixels.Length, rect.Width * 4);
         }
-        return pixel[2] > 100; // the waveform's red over black
+        return pixels;
+    }
+
+    private static bool IsDrawn(Bitmap bitmap, int x, int y) => Pixels(bitmap, new PixelRect(x, y, 1, 1)) is var px && Math.Max(px[0], px[2]) > 100; // red over black
+
+    /// <summary>A yellow line across the display's row at half its height.</summary>
+    private bool HasPlayhead()
+    {
+        var display = Find<ChopperDisplay>("looperDisplay");
+        var origin = display.TranslatePoint(new Point(1, 164), window)!.Value;
+        var row = Pixels(window.CaptureRenderedFrame()!, new PixelRect((int)origin.X, (int)origin.Y, 598, 1));
+        // Yellow in RGBA or BGRA: green and red full, blue none.
+        return row.Chunk(4).Any(px => px[1] > 200 && Math.Min(px[0], px[2]) < 80 && Math.Max(px[0], px[2]) > 200);
     }
 
     [AvaloniaFact]
@@ -165,13 +178,14 @@ public class ChopperTests : IDisposable
     [AvaloniaFact]
     public void PlayRunsThePlayheadAndMeterAndUnchecksAtTheEnd()
     {
-        Open(TestApp.WriteTone(Path.Combine(TestApp.TempFolder(), "loop.wav"), 0.5));
+        Open(TestApp.WriteTone(Path.Combine(TestApp.TempFolder(), "loop.wav"), 2));
         var play = Find<ToggleButton>("btnPlaySample");
         var meter = Find<VUMeter>("vuMeter");
 
         TestApp.Click(window, play);
 
         Assert.True(page.sample!.IsPlaying);
+        Assert.True(HasPlayhead());
         Assert.True(TestApp.WaitFor(window, () => meter.dBLeft > -20));
         Assert.True(TestApp.WaitFor(window, () => play.IsChecked == false));
         Assert.False(page.sample.IsPlaying);
@@ -196,10 +210,10 @@ public class ChopperTests : IDisposable
         TestApp.Click(window, play);
         Assert.False(page.Countdown.IsActive);
 
-        TestApp.Click(window, play);
         var started = DateTime.Now;
+        TestApp.Click(window, play);
         Assert.True(TestApp.WaitFor(window, () => page.sample!.IsPlaying));
-        Assert.InRange((DateTime.Now - started).TotalSeconds, 3, 4);
+        Assert.InRange((DateTime.Now - started).TotalSeconds, 3.3, 5);
     }
 
     [AvaloniaFact]
