@@ -14,7 +14,7 @@ public static class BassFx
         if (Bass.Get<Channel>(Channel) is not { } source) return 0;
         return Bass.Add(new Channel
         {
-            Channels = source.Channels, Frequency = source.Frequency, Rate = source.Frequency, Flags = Flags | BassFlags.Decode,
+            Channels = source.Channels, Frequency = source.Frequency, Rate = source.Frequency, Flags = Flags,
             Source = Flags.HasFlag(BassFlags.FxFreeSource) ? Channel : 0,
             TempoSource = source, TempoFrequency = source.Frequency,
         });
@@ -27,7 +27,7 @@ public static class BassFx
         return Bass.Add(new Channel
         {
             Data = source.Data, Channels = source.Channels, Frequency = source.Frequency, Rate = source.Frequency,
-            BytesPerSample = source.BytesPerSample, Flags = Flags & ~BassFlags.Decode,
+            BytesPerSample = source.BytesPerSample, Flags = Flags,
             Source = Flags.HasFlag(BassFlags.FxFreeSource) ? Channel : 0,
         });
     }
