@@ -102,11 +102,6 @@ public static class Bass
         lock (Gate) return Handles.GetValueOrDefault(handle) as T;
     }
 
-    private static bool Remove(int handle)
-    {
-        lock (Gate) return Handles.Remove(handle);
-    }
-
     private static void Clock()
     {
         var watch = Stopwatch.StartNew();
@@ -207,8 +202,8 @@ public static class Bass
         lock (Gate)
         {
             if (Get<Channel>(Handle) is not { } channel) return false;
-            Remove(channel.Source);
-            return Remove(Handle);
+            Handles.Remove(channel.Source);
+            return Handles.Remove(Handle);
         }
     }
 

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
-using Avalonia.VisualTree;
 using JungleTools.Pages;
 using Xunit;
 
@@ -18,7 +17,7 @@ public class StartTests
 
         Assert.Equal(950, window.Width);
         Assert.Equal(625, window.Height);
-        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
+        var tabs = TestApp.Find<TabControl>(window);
         Assert.Equal(["Chopper", "Scrubber", "Durator", "Kaiser", "BPM2LFO", "About"],
             tabs.Items.Cast<TabItem>().Select(tab => tab.Header!.ToString()));
         Assert.IsType<ChopperPage>(TestApp.Tab<ChopperPage>(window, 0));

@@ -47,10 +47,9 @@ public static class TestApp
     /// <summary>Selects a tab of the main window and lays it out.</summary>
     public static T Tab<T>(MainWindow window, int index) where T : Control
     {
-        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
-        tabs.SelectedIndex = index;
+        Find<TabControl>(window).SelectedIndex = index;
         Frame(window);
-        return window.GetVisualDescendants().OfType<T>().First();
+        return Find<T>(window);
     }
 
     /// <summary>Runs the UI jobs and renders a frame, so the controls Update and Draw.</summary>
