@@ -294,6 +294,8 @@ public class JSample
         // Buffers are reused across renders when their sizes match.
         if (SamplesFX is null || SamplesFX.Length != maxSamples)
             SamplesFX = new float[maxSamples];
+        else
+            Array.Clear(SamplesFX);
         if (measureBuffer is null || measureBuffer.Length != sampleCountPerMeasure)
             measureBuffer = new float[sampleCountPerMeasure];
 
@@ -305,7 +307,7 @@ public class JSample
             int processed = Bass.ChannelGetData(streamHandle, measureBuffer, sampleCountPerMeasure * sizeof(float));
             if (measureSelection[i])
             {
-                measureBuffer.CopyTo(SamplesFX, fxProcessed);
+                Array.Copy(measureBuffer, 0, SamplesFX, fxProcessed, processed / sizeof(float));
                 // A short final read advances the output only by what was actually decoded.
                 fxProcessed += processed / sizeof(float);
             }

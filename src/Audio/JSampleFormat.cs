@@ -14,7 +14,7 @@ public class JSampleFormat
     public int SampleCount { get; }
     public int SampleCountPerChannel { get; }
     public int BytesPerSample => BitsPerSample / 8;
-    public int BytesPerSecond => SampleRate * BytesPerSample;
+    public int BytesPerSecond => SampleRate * BlockAlign;
     public int BlockAlign => Channels * BytesPerSample;
 
     public JSampleFormat(int bassSampleHandle)

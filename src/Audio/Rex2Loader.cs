@@ -34,7 +34,7 @@ namespace JungleTools.Audio
 			int sliceCount = 0;
 			int soundDataSize = 0;
 			byte[] rawSoundData = null;
-			using (FileStream input = new FileStream(sample.FilePath, FileMode.Open))
+			using (FileStream input = new FileStream(sample.FilePath, FileMode.Open, FileAccess.Read))
 			{
 				using (BinaryReader binaryReader = new BinaryReader(input))
 				{

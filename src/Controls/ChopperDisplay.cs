@@ -134,7 +134,7 @@ public partial class ChopperDisplay : JUserControl
 
         // Rounded down to whole pixels, so a click past the last whole measure falls out of range
         // and is ignored below.
-        var measureWidth = (int)(width / (double)looperPage.numMeasures.Value!.Value!);
+        var measureWidth = (int)(width / (double)(looperPage.numMeasures.Value ?? looperPage.MeasureSelection!.Length));
 
         var measure = (int)(p.X / measureWidth);
 

@@ -56,7 +56,7 @@ public class JUserControl : UserControl
         {
             if (PlaybackHandle == 0) { return 0; }
             long b = Bass.ChannelGetPosition(PlaybackHandle, PositionFlags.Bytes);
-            return Bass.ChannelBytes2Seconds(PlaybackHandle, b);
+            return (double)b / Bass.ChannelGetLength(PlaybackHandle, PositionFlags.Bytes);
         }
     }
 

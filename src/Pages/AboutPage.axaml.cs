@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using JungleTools.Views;
@@ -12,9 +13,8 @@ public partial class AboutPage : UserControl
     {
         InitializeComponent();
 
-        // "N2" follows the current culture (0.72 may show "0,72"); [..3] throws if the OS name is
-        // under three characters.
-        string ver1Out = ((0.72).ToString("N2") + " " + MainWindow.CurrentOS.ToString()[..3]);
+        // [..3] throws if the OS name is under three characters.
+        string ver1Out = ((0.72).ToString("N2", CultureInfo.InvariantCulture) + " " + MainWindow.CurrentOS.ToString()[..3]);
         lblVersion.Content = ver1Out;
 
         // Without a version, the label keeps "x.x.x".

@@ -179,7 +179,7 @@ public partial class ChopperPage : UserControl
         pitchedSampleRate = SampleCalculator.PitchShiftedSampleRate(sample.Format.SampleRate, PITCH_SHIFT);
         pitchedSampleCount = SampleCalculator.PitchShiftedSampleCount(pitchedSampleRate, sample.Format.SampleRate, sample.Format.SampleCountPerChannel);
 
-        int measureCount = (int)numMeasures.Value;
+        int measureCount = (int)(numMeasures.Value ?? MeasureSelection.Length);
 
         // resize bool array based on measure count
         if (MeasureSelection.Length != measureCount)
@@ -206,17 +206,17 @@ public partial class ChopperPage : UserControl
         lblLengthSelectedSeconds.Content = lengthInSeconds.ToString("N2") + " seconds";
 
         // beat selection & number of measures
-        calculatedBPM = SampleCalculator.BPMFromSampleCount(sample.Format.SampleRate, pitchedSampleCount, (int)numMeasures.Value, BeatValue);
+        calculatedBPM = SampleCalculator.BPMFromSampleCount(sample.Format.SampleRate, pitchedSampleCount, measureCount, BeatValue);
 
         lblCalculatedBPM.Content = calculatedBPM;
 
         // calc pitch shift & time stretch
-        double BPM = numOverrideBPM.Value == 0 ? calculatedBPM : (double)numOverrideBPM.Value;
-        double targetBPMshift = SampleCalculator.TargetBPMBySemitones(BPM, (double)numTargetBPM.Value);
+        double BPM = numOverrideBPM.Value is null or 0 ? calculatedBPM : (double)numOverrideBPM.Value;
+        double targetBPMshift = SampleCalculator.TargetBPMBySemitones(BPM, (double)(numTargetBPM.Value ?? 0));
         lblPitchShiftResult.Content = (targetBPMshift >= 0 ? "+" : "") + targetBPMshift.ToString() + " semitones";
 
-        BPM = numOverrideBPM.Value == 0 ? calculatedBPM : (double)numOverrideBPM.Value;
-        double targetBPMstretch = SampleCalculator.TargetBPMByTimeStretch(BPM, (double)numTargetBPM.Value);
+        BPM = numOverrideBPM.Value is null or 0 ? calculatedBPM : (double)numOverrideBPM.Value;
+        double targetBPMstretch = SampleCalculator.TargetBPMByTimeStretch(BPM, (double)(numTargetBPM.Value ?? 0));
         lblTimeStretchResult.Content = targetBPMstretch + "%";
 
         // push processed sample...

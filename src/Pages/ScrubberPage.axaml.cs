@@ -159,7 +159,10 @@ namespace JungleTools.Pages
             float[] buffer = new float[remainder / sizeof(float)];
             while (remainder > 0 && Bass.ChannelIsActive(handle) == PlaybackState.Playing)
             {
-                int read = (int)Bass.ChannelGetData(handle, buffer, (int)remainder);
+                float[] chunk = new float[remainder / sizeof(float)];
+                int read = (int)Bass.ChannelGetData(handle, chunk, (int)remainder);
+                // Each read lands after what is already in the buffer.
+                Array.Copy(chunk, 0, buffer, buffer.Length - chunk.Length, read / sizeof(float));
                 remainder -= read;
             }
 

@@ -153,6 +153,15 @@ public class ChopperTests : IDisposable
         Find<NumericUpDown>("numTargetBPM").Value = 240;
         Assert.Equal("+12 semitones", Text("lblPitchShiftResult"));
         Assert.Equal("50%", Text("lblTimeStretchResult"));
+
+        // Emptied boxes: no override, and the bars in use stay and can still be clicked.
+        Find<NumericUpDown>("numOverrideBPM").Value = null;
+        Assert.Equal("+4.98 semitones", Text("lblPitchShiftResult"));
+        Find<NumericUpDown>("numTargetBPM").Value = null;
+        Find<NumericUpDown>("numMeasures").Value = null;
+        Assert.Equal("180", Text("lblCalculatedBPM"));
+        TestApp.Click(window, Find<ChopperDisplay>("looperDisplay"), new Point(100, 100));
+        Assert.Equal(new[] { false, true }, page.MeasureSelection);
     }
 
     [AvaloniaFact]

@@ -21,6 +21,7 @@ public class Rex2Tests
     {
         var file = Path.Combine(TestApp.TempFolder(), "loop.rx2");
         File.WriteAllBytes(file, Rex2(Tone));
+        File.SetAttributes(file, FileAttributes.ReadOnly);
         var window = TestApp.ShowMainWindow();
         var page = TestApp.Tab<ChopperPage>(window, 0);
 
