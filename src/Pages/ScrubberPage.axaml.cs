@@ -199,6 +199,10 @@ namespace JungleTools.Pages
 
                 SetMarkIn(0);
                 SetMarkOut(waveform.TotalSeconds);
+
+                // The semitones and dB already set apply to the new file too.
+                numPitch_ValueChanged(null, null!);
+                numGain_ValueChanged(null, null!);
             });
         }
 

@@ -104,6 +104,13 @@ public class ScrubberTests : IDisposable
         TestApp.Click(window, Find<ToggleButton>("btnPlay"));
         // The left channel peaks at a quarter, -12 dB, and 6 dB more with the gain.
         Assert.True(TestApp.WaitFor(window, () => Find<VUMeter>("vuMeter").dBLeft > -7));
+
+        // A second file plays with the semitones and dB shown.
+        Open(4);
+        Assert.Equal(88200, Bass.ChannelGetAttribute(Handle, ChannelAttribute.Frequency));
+        Assert.Equal("00:02", Text("lblRecordingTime"));
+        TestApp.Click(window, Find<ToggleButton>("btnPlay"));
+        Assert.True(TestApp.WaitFor(window, () => Find<VUMeter>("vuMeter").dBLeft > -7));
     }
 
     [AvaloniaFact]
